@@ -95,12 +95,7 @@ public class ZDOMan
     public void LoadChunks(BinaryReader reader)
     {
         while (reader.BaseStream.Position < reader.BaseStream.Length)
-        {
-            ZDOID id = new ZDOID(reader.ReadInt64(), reader.ReadUInt32());
-            ZDO zdo = new ZDO { m_uid = id };
-            zdo.Deserialize(reader);
-            m_objectsByID[id] = zdo;
-        }
+            Receive(new ZDOID(reader.ReadInt64(), reader.ReadUInt32()), reader);
     }
 }
 
