@@ -114,11 +114,11 @@ public sealed class AshlandsFireGuard : BaseUnityPlugin
         int prefab = record.GetPrefab();
         if (prefab != HouseFireHash && prefab != FireHash) return;
         if (!ScopeAllowsServer() || !IsTarget(prefab, record.GetPosition())) return;
-        Entry tracked;
+        Entry entry;
         // If the same record is seen again, its original age and sequence are kept. If a different
         // record arrives under the same id, it replaces the entry with a fresh age.
-        if (AshlandsFireGuard.tracked.TryGetValue(record.m_uid, out tracked) && ReferenceEquals(tracked.Record, record)) return;
-        AshlandsFireGuard.tracked[record.m_uid] = new Entry {
+        if (tracked.TryGetValue(record.m_uid, out entry) && ReferenceEquals(entry.Record, record)) return;
+        tracked[record.m_uid] = new Entry {
             Record = record, Id = record.m_uid, Created = Time.realtimeSinceStartup, Sequence = ++sequence
         };
     }
