@@ -203,9 +203,9 @@ public sealed class AshlandsFireGuard : BaseUnityPlugin
         {
             // A world load discards all earlier entries and counters, so every saved fire starts
             // again with age zero.
-            AshlandsFireGuard.tracked.Clear();
-            AshlandsFireGuard.SweepCount = 0;
-            AshlandsFireGuard.sequence = 0L;
+            tracked.Clear();
+            SweepCount = 0;
+            sequence = 0L;
             if (!ScopeAllowsServer()) return;
             foreach (ZDO zdo in ___m_objectsByID.Values)
                 if (zdo.GetPrefab() == HouseFireHash || zdo.GetPrefab() == FireHash) Track(zdo);
